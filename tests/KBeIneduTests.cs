@@ -66,15 +66,17 @@ public class KBeIneduTests : IDisposable
     public void Set_Appserver_ConnectsToTheHostAndPortGiven()
     {
         int otherPort = FreePort();
+        int errorCount;
+        object ownerData = null;
         using (AppServerHost other = new AppServerHost(otherPort, "ana", "secreto"))
         {
             server.Set_Appserver("localhost", otherPort.ToString());
             server.ProgramLogin(new object[] { "ana", "secreto" }, out dataOut, out error);
-            server.AsignaEmpresa(new object[] { "EMP01" });
+            server.AS_ApplyUpdates("Otro", new object[0], 0, out errorCount, ref ownerData);
             server.Dispose();
+            Assert.True(other.Providers.ContainsKey("Otro"));
+            Assert.False(host.Providers.ContainsKey("Otro"));
         }
-        Assert.Equal(2, Logins());
-        Assert.Contains("AsignaEmpresa", log.ToString());
     }
 
     [Fact]
