@@ -102,13 +102,14 @@ namespace AppServer
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
             Call("AS_ApplyUpdates", ProviderName, Delta, MaxErrors, OwnerData);
-            if (!host.Providers.ContainsKey(ProviderName))
+            List<object> rows;
+            if (!host.Providers.TryGetValue(ProviderName, out rows))
             {
-                host.Providers[ProviderName] = new List<object>();
+                host.Providers[ProviderName] = rows = new List<object>();
             }
-            host.Providers[ProviderName].AddRange((object[])Delta);
+            rows.AddRange((object[])Delta);
             ErrorCount = 0;
-            OwnerData = host.Providers[ProviderName].Count;
+            OwnerData = rows.Count;
             return null;
         }
 
