@@ -60,12 +60,16 @@ namespace KBeIneduBD
 
         /// <summary>
         /// Must be called before any other member, since every call goes through com. Calling it
-        /// again replaces the channel without closing the old one.
+        /// again aborts the old channel and replaces it.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             com = new ServiceWrapper<IKBeIneduWCF>(valueA, valueB).Channel;
         }
 
