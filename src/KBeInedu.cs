@@ -31,8 +31,8 @@ namespace KBeIneduBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
 
         public KBeInedu()
         {
@@ -46,7 +46,7 @@ namespace KBeIneduBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // ProgramLogin returns 0 when it swallows a communication or timeout error, so a
             // failed reconnect is not reported here and the retried call that follows fails
             // instead.
@@ -62,15 +62,15 @@ namespace KBeIneduBD
         /// Must be called before any other member, since every call goes through com. Calling it
         /// again aborts the old channel and replaces it.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             if (com != null)
             {
                 ((IClientChannel)com).Abort();
             }
-            com = new ServiceWrapper<IKBeIneduWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IKBeIneduWCF>(host, port).Channel;
         }
 
         #endregion

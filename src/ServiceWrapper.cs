@@ -14,15 +14,15 @@ namespace KactusDiscovery
 {
     /// <summary>
     /// Opens a session channel of contract T to the application server at
-    /// net.tcp://valueA:valueB/ followed by T's name, valueA being the host and valueB the port.
+    /// net.tcp://host:port/ followed by T's name.
     /// </summary>
     public class ServiceWrapper<T>
     {
         public T Channel { get; private set; }
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string host, string port)
         {
-            ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), "net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name);
+            ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), "net.tcp://" + host + ":" + port + "/" + typeof(T).Name);
             KnownTypesBehavior.Apply(factory.Endpoint);
             Channel = (T)new DroppedConnectionProxy(factory.CreateChannel(), factory.Endpoint.Binding.SendTimeout).GetTransparentProxy();
         }
