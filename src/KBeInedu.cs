@@ -106,25 +106,23 @@ namespace KBeIneduBD
             {
                 InicializaServer();
 
-                object obj_resultado1;
-                obj_resultado1 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (obj_resultado1 == null)
+                obj_resultado = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (obj_resultado == null)
                 {
                     return DBNull.Value;
                 }
-                return obj_resultado1;
+                return obj_resultado;
             }
 
             catch (TimeoutException)
             {
                 InicializaServer();
-                object obj_resultado2;
-                obj_resultado2 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (obj_resultado2 == null)
+                obj_resultado = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (obj_resultado == null)
                 {
                     return DBNull.Value;
                 }
-                return obj_resultado2;
+                return obj_resultado;
             }
 
             catch (Exception e)
@@ -150,7 +148,7 @@ namespace KBeIneduBD
             object[] p_params;
             // The service expects object[]. A scalar, including the empty string set above, is
             // wrapped as a one-element array, so DBNull turns into the array { "" }.
-            if (Params is object[] && !(Params is DBNull))
+            if (Params is object[])
                 p_params = (object[])Params;
             else
             {
@@ -179,19 +177,17 @@ namespace KBeIneduBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                object objToRetorno1;
-                objToRetorno1 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref p_params, ref OwnerData);
+                objToRetorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref p_params, ref OwnerData);
                 Params = "";
-                return objToRetorno1;
+                return objToRetorno;
             }
 
             catch (TimeoutException)
             {
                 InicializaServer();
-                object objToRetorno1;
-                objToRetorno1 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref p_params, ref OwnerData);
+                objToRetorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref p_params, ref OwnerData);
                 Params = "";
-                return objToRetorno1;
+                return objToRetorno;
             }
 
             catch (Exception e)
@@ -549,9 +545,7 @@ namespace KBeIneduBD
             try
             {
                 object[] p_arrDataIN = (object[])pDataIN;
-                int intRetorno = com.GenerarRMT(p_arrDataIN);
-
-                return intRetorno;
+                return com.GenerarRMT(p_arrDataIN);
             }
             catch (FaultException e)
             {
@@ -627,26 +621,20 @@ namespace KBeIneduBD
             {
                 InicializaServer();
 
-                object[] arrDataIN1;
-                object[] arrDataOUT1;
-                int intTotalSQL1;
-                arrDataIN1 = (object[])pDataIN;
-                intTotalSQL1 = com.EjecutarSQL(arrDataIN1, out arrDataOUT1, out pStError);
-                pDataOUT = arrDataOUT1;
-                return intTotalSQL1;
+                arrDataIN = (object[])pDataIN;
+                intTotalSQL = com.EjecutarSQL(arrDataIN, out arrDataOUT, out pStError);
+                pDataOUT = arrDataOUT;
+                return intTotalSQL;
             }
 
             catch (TimeoutException)
             {
                 InicializaServer();
 
-                object[] arrDataIN2;
-                object[] arrDataOUT2;
-                int intTotalSQL2;
-                arrDataIN2 = (object[])pDataIN;
-                intTotalSQL2 = com.EjecutarSQL(arrDataIN2, out arrDataOUT2, out pStError);
-                pDataOUT = arrDataOUT2;
-                return intTotalSQL2;
+                arrDataIN = (object[])pDataIN;
+                intTotalSQL = com.EjecutarSQL(arrDataIN, out arrDataOUT, out pStError);
+                pDataOUT = arrDataOUT;
+                return intTotalSQL;
             }
 
             catch (Exception e)
