@@ -680,7 +680,7 @@ namespace KBeIneduBD
         #region Métodos Privados
 
         /// <summary>
-        /// Empty handler, and nothing shown attaches it to the channel.
+        /// Empty handler, and nothing attaches it to the channel.
         /// </summary>
         private void OnChannelFaulted(object sender, EventArgs e)
         {

@@ -11,7 +11,7 @@ using Xunit;
 
 /// <summary>
 /// Each test starts the stand-in application server on a free loopback port and goes through
-/// KBeInedu as a COM client does: Set_Appserver, ProgramLogin, then the job. What reached the
+/// KBeInedu as a COM client does: Set_Appserver, ProgramLogin, then the call. What reached the
 /// server is read from the lines the stand-in prints.
 /// </summary>
 public class KBeIneduTests : IDisposable
